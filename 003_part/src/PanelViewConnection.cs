@@ -1,0 +1,307 @@
+/*
+ * Polls the simulator's open windows every 200 ms from Tick, recognises its main form by type name
+ * and assembly identity, and walks private members by reflection to reach the scenario, its
+ * definition and a value source. For each subject it fetches a double array and passes the set to
+ * PanelLink. PanelLink packs the arrays into a UDP packet and sends it to loopback every 16 ms
+ * until Clear. Unchanged references between polls skip re-registration, and Stop clears the link
+ * only after a successful registration.
+ */
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Mackoy.Bvets;
+using Microsoft.Win32;
+
+public sealed class PanelViewConnection : IInputDevice
+{
+    private const BindingFlags Instance =
+        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+
+    private object lastScenario;
+    private object lastDefinition;
+    private object lastBus;
+    private bool active;
+    private int nextRead;
+
+    public event InputEventHandler LeverMoved { add { } remove { } }
+    public event InputEventHandler KeyDown { add { } remove { } }
+    public event InputEventHandler KeyUp { add { } remove { } }
+
+    public void Load(string settingsPath) { }
+
+    public void Dispose()
+    {
+        Stop();
+    }
+
+    public void SetAxisRanges(int[][] ranges) { }
+
+    public void Configure(IWin32Window owner)
+    {
+        MessageBox.Show(
+            owner,
+            "PanelViewを起動し、BVEでシナリオを開いてください。",
+            "PanelView連携");
+    }
+
+    public void Tick()
+    {
+        int now = Environment.TickCount;
+        // Signed subtraction keeps the check correct when TickCount wraps. A nextRead of 0 means
+        // no read has happened yet.
+        if (now - nextRead < 0 && nextRead != 0)
+            return;
+        nextRead = now + 200;
+
+        try
+        {
+            // Returns as soon as one form is recognised. If no form matches, or any reflection
+            // step throws, the link is cleared.
+            foreach (Form form in Application.OpenForms)
+            {
+                if (ReadHost(form))
+                    return;
+            }
+
+            Stop();
+        }
+        catch (Exception)
+        {
+            Stop();
+        }
+    }
+
+    private static object Field(object instance, string name)
+    {
+        // GetField returns null for a missing name, so a renamed member throws here and Tick's
+        // catch turns that into Stop.
+        return instance == null ? null : instance.GetType().GetField(name, Instance).GetValue(instance);
+    }
+
+    private static object Call(object instance, string name)
+    {
+        return instance == null ? null : instance.GetType().GetMethod(name, Instance, null, Type.EmptyTypes, null).Invoke(instance, null);
+    }
+
+    /// <summary>
+    /// Returns false only for forms that are not the host. True means the host was handled, even
+    /// when nothing could be registered.
+    /// </summary>
+    internal bool ReadHost(object host)
+    {
+        Type type = host.GetType();
+        Version v = type.Assembly.GetName().Version;
+        if (type.Name != "bz" || type.Assembly.GetName().Name != "BveTs" ||
+            v != new Version(5, 8, 7554, 391) && v != new Version(6, 0, 7554, 619))
+            return false;
+
+        object scenario = Field(host, "n");
+        object definition = Field(host, "q");
+        // Field passes null through, so a missing link anywhere in this chain yields a null bus
+        // instead of throwing.
+        object bus = Field(Field(Field(scenario, "f"), "l"), "f");
+        if (bus == null || definition == null)
+        {
+            Stop();
+            return true;
+        }
+        // Same scenario, definition and bus as the last successful poll means the arrays already
+        // registered still apply.
+        if (ReferenceEquals(lastScenario, scenario) &&
+            ReferenceEquals(lastDefinition, definition) &&
+            ReferenceEquals(lastBus, bus))
+            return true;
+
+        string vehicle = (string)Call(Call(Call(definition, "g"), "a"), "d");
+        if (string.IsNullOrEmpty(vehicle))
+        {
+            Stop();
+            return true;
+        }
+
+        Type helper = type.Assembly.GetType("es", true);
+        MethodInfo method = helper.GetMethod(
+            "a", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic,
+            null, new Type[] { bus.GetType(), typeof(string) }, null);
+        // One array per subject, in Subjects order, so the receiver can match arrays by position.
+        double[][] values = new double[PanelLink.Subjects.Length][];
+        for (int i = 0; i < values.Length; i++)
+            values[i] = (double[])method.Invoke(null, new object[] { bus, PanelLink.Subjects[i] });
+        // An empty panel path is sent as "-", which marks an active vehicle with no panel path.
+        PanelLink.RegisterValues("", Path.GetFullPath(vehicle), values);
+
+        try
+        {
+            // The viewer is started only if a layout file sits next to the vehicle file and no
+            // PanelView process runs. The registry value must name an existing file called exactly
+            // PanelView.exe.
+            if (File.Exists(vehicle + ".panelview") &&
+                Process.GetProcessesByName("PanelView").Length == 0)
+            {
+                using (RegistryKey machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+                using (RegistryKey key = machine.OpenSubKey(@"SOFTWARE\Pelvinia\BVE Navi"))
+                {
+                    string exe = key == null ? null : key.GetValue("Viewer") as string;
+                    if (!string.IsNullOrEmpty(exe) && File.Exists(exe) &&
+                        Path.GetFileName(exe) == "PanelView.exe")
+                    {
+                        ProcessStartInfo start = new ProcessStartInfo(exe);
+                        start.UseShellExecute = false;
+                        Process.Start(start);
+                    }
+                }
+            }
+        }
+        catch (Exception) { }
+
+        lastScenario = scenario;
+        lastDefinition = definition;
+        lastBus = bus;
+        active = true;
+        return true;
+    }
+
+    private void Stop()
+    {
+        // Clear runs only if this instance registered. Otherwise it would send an empty packet on
+        // every unmatched poll.
+        if (active)
+            PanelLink.Clear();
+        active = false;
+        lastScenario = lastDefinition = lastBus = null;
+    }
+}
+
+public static class PanelLink
+{
+    public const int Port = 39032;
+    public const int Format = 0x31565052;
+
+    private static readonly int HostPid = Process.GetCurrentProcess().Id;
+    /// <summary>
+    /// Subjects and Fields both hold 22 names in matching order, so Register and ReadHost produce
+    /// arrays in the same layout.
+    /// </summary>
+    public static readonly string[] Subjects =
+        ("true kmph kmphd am amabs bc bcd sap mr mrd bp er hour min sec " +
+         "door doorl doorr power brake ats csc").Split(' ');
+    private static readonly string[] Fields =
+        ("True Abs DigitalAbsKph Am AbsAm Bc DigitalBc Sap Mr DigitalMr Bp Er Hour " +
+         "Min Sec Door LeftDoors RightDoors Power Brake Ats ConstSpeed").Split(' ');
+
+    private static readonly object Gate = new object();
+    private static System.Threading.Timer heartbeat;
+    private static string path;
+    private static string vehicle;
+    private static double[][] values;
+    private static double brightness = 1.0;
+    private static UdpClient socket;
+
+    /// <summary>
+    /// Reads the arrays straight from named bus fields. Any failure clears the link instead of
+    /// throwing.
+    /// </summary>
+    public static void Register(string panelPath, string vehiclePath, object bus)
+    {
+        try
+        {
+            string panel = string.IsNullOrEmpty(panelPath) ? "" : Path.GetFullPath(panelPath);
+            string v = Path.GetFullPath(vehiclePath);
+            double[][] arrays = new double[Fields.Length][];
+            for (int i = 0; i < Fields.Length; i++)
+                arrays[i] = (double[])bus.GetType().GetField(Fields[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(bus);
+            RegisterValues(panel, v, arrays);
+        }
+        catch (Exception) { Clear(); }
+    }
+
+    public static void RegisterValues(string panelPath, string vehiclePath, double[][] arrays)
+    {
+        lock (Gate)
+        {
+            values = arrays;
+            path = panelPath;
+            vehicle = vehiclePath;
+            // Due time 0 sends the first packet at once. Change restarts a timer that Clear
+            // stopped.
+            if (heartbeat == null)
+                heartbeat = new System.Threading.Timer(Post, null, 0, 16);
+            else
+                heartbeat.Change(0, 16);
+        }
+    }
+
+    public static void SetBrightness(double value)
+    {
+        // Interlocked keeps the 64-bit write whole on 32-bit processes. The matching
+        // CompareExchange in Send reads it the same way.
+        Interlocked.Exchange(ref brightness, value);
+    }
+
+    public static void Clear()
+    {
+        lock (Gate)
+        {
+            // A null path means already cleared, so repeated Clear calls send only one empty
+            // packet.
+            if (path == null)
+                return;
+            path = null; vehicle = null; values = null;
+            if (heartbeat != null)
+                heartbeat.Change(Timeout.Infinite, Timeout.Infinite);
+            // This final packet carries an empty path and no arrays, so the receiver can tell the
+            // vehicle is gone.
+            Send();
+        }
+    }
+
+    private static void Post(object state)
+    {
+        // Takes the lock so a tick racing with Clear cannot send after the fields are nulled.
+        lock (Gate) if (path != null) Send();
+    }
+
+    private static void Send()
+    {
+        try
+        {
+            if (socket == null)
+                socket = new UdpClient();
+            using (MemoryStream stream = new MemoryStream())
+            using (BinaryWriter writer = new BinaryWriter(stream, Encoding.UTF8))
+            {
+                writer.Write(Format);
+                // BinaryWriter writes each string with a length prefix in UTF-8.
+                writer.Write(path == "" ? "-" : path ?? "");
+                writer.Write(Interlocked.CompareExchange(ref brightness, 0.0, 0.0));
+                // Each array is written as an int count followed by that many doubles. A null
+                // array counts as 0.
+                if (values != null)
+                    foreach (double[] array in values)
+                    {
+                        int length = array == null ? 0 : array.Length;
+                        writer.Write(length);
+                        for (int i = 0; i < length; i++)
+                            writer.Write(array[i]);
+                    }
+                // The vehicle path and host process id follow the arrays only in non-empty
+                // packets.
+                if (values != null)
+                {
+                    writer.Write(vehicle);
+                    writer.Write(HostPid);
+                }
+                // GetBuffer may be longer than the data written, so only stream.Length bytes are
+                // sent.
+                socket.Send(stream.GetBuffer(), (int)stream.Length, new IPEndPoint(IPAddress.Loopback, Port));
+            }
+        }
+        catch (Exception) { }
+    }
+}
