@@ -174,7 +174,3 @@ static class Connection {
         }finally{if(File.Exists(next))File.Delete(next);}
     }
 }
-
-static class PanelLink {
-    public static readonly string[] Subjects="true kmph kmphd am amabs bc bcd sap mr mrd bp er hour min sec door doorl doorr power brake ats csc".Split(' ');
-}
