@@ -14,7 +14,7 @@ public class MakerTests
     static void Click(Control root, string text)
     {
         var button = root.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<Button>().First(b => b.Text == text);
-        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(button, new object[] { EventArgs.Empty });
+        Raise(button, "OnClick", EventArgs.Empty);
     }
 
     [Fact]
@@ -79,7 +79,7 @@ public class MakerTests
 
     static void Raise(Control control, string name, EventArgs args)
     {
-        typeof(CanvasBox).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { args });
+        typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { args });
     }
 
     [Fact]
