@@ -377,7 +377,7 @@ internal class App {
 			// advice lines. Two failures that map to the same download page yield a single link.
 			foreach (var group in bad.GroupBy(r => HelpUrl(r[1]))) {
 				foreach (string line in group.Select(x => Advice(x[1])).Distinct()) advice.Children.Add(new TextBlock { Text = line, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 4) });
-				Link(advice, group.Key == Bve ? "BVEの公式ページ" : "公式ページで確認する", group.Key);
+				Link(advice, group.Key == HelpUrl("BVE Trainsim") ? "BVEの公式ページ" : "公式ページで確認する", group.Key);
 			}
 			// In guided mode the data button appears only once the check is clean. Outside guided
 			// mode it is always shown.

@@ -161,6 +161,9 @@ static class Connection {
         string next=dst+"."+Guid.NewGuid().ToString("N")+".tmp";
         try{
             File.Copy(source,next);
+            // The copy keeps the source's write time, so it is stamped now to stay newer than any
+            // earlier proof.
+            File.SetLastWriteTimeUtc(next,DateTime.UtcNow);
             if(first)using(var writer=new StreamWriter(new FileStream(ini,FileMode.CreateNew,FileAccess.Write),Encoding.Unicode))writer.Write("[Connection]\r\nFile="+dst+"\r\n");
             // If the swap fails on a first install, the catch removes the new ini so the next
             // attempt is again treated as first; the finally deletes any temporary copy left

@@ -55,11 +55,12 @@ class GuideBox : Form {
         if(id>=3){
             var photo=new PictureBox{Size=new Size(600,id==4?322:208)};
             // Crops a 600-pixel-wide strip starting at x 170, at y 179 for id 4 and y 235
-            // otherwise. It disposes the picture it replaces and rewrites step 2; id 3, for
-            // example, starts with a 600×208 crop of the single-screen image.
+            // otherwise. It disposes the picture it replaces and rewrites step 2, which only id 3's
+            // split view changes; id 3, for example, starts with a 600×208 crop of the
+            // single-screen image.
             Action<bool> load=split=>{using(var full=new Bitmap(Path.Combine(Home,id==4?"CabGuide.png":split?"PanelSplit.png":"PanelGuide.png")))
                 {if(photo.Image!=null)photo.Image.Dispose();photo.Image=full.Clone(new Rectangle(170,id==4?179:235,600,photo.Height),full.PixelFormat);}
-                lines[1].Text="2\u3000"+(split?"「画面を追加」で、映したい計器をひとつずつ囲みます。":g[3]);};
+                lines[1].Text="2\u3000"+(split&&id==3?"「画面を追加」で、映したい計器をひとつずつ囲みます。":g[3]);};
             if(id==3){
                 var cuts=new FlowLayoutPanel{Size=new Size(605,43)};cuts.Controls.Add(Btn("1画面",()=>load(false),290));cuts.Controls.Add(Btn("複数画面",()=>load(true),290));flow.Controls.Add(cuts);
             }

@@ -420,13 +420,14 @@ class Package
         catch
         {
             // Rollback deletes each copied file; files that can't be deleted go to Leftovers.
-            // Installed is cleared so that Undo ignores this attempt.
+            // Installed and Restricted are cleared so that Undo and a retry ignore this attempt.
             foreach (string f in placed)
             {
                 try { File.Delete(f); }
                 catch { Leftovers.Add(f); log("残ったファイル " + f); }
             }
             Installed.Clear();
+            Restricted.Clear();
             CleanDirs();
             throw;
         }

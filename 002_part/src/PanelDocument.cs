@@ -137,8 +137,11 @@ internal sealed class PanelDocument : IDisposable {
                 item.CacheOverlay = item.Kind == "pilotlamp" && item.Source == 0 && item.Day != null && (long)item.Day.Width * item.Day.Height >= 2097152;
                 items.Add(item);
             }
-            // Ascending order, so lower layers paint first and higher layers cover them.
-            items.Sort((a, b) => a.Layer.CompareTo(b.Layer));
+            // Ascending order, so lower layers paint first and higher layers cover them; the sort is
+            // stable, so items on one layer keep their file order.
+            var sorted = items.OrderBy(item => item.Layer).ToList();
+            items.Clear();
+            items.AddRange(sorted);
         } catch {
             Dispose();
             throw;
@@ -225,12 +228,12 @@ internal sealed class PanelDocument : IDisposable {
     }
 
     /// <summary>
-    /// Source 0 is a constant 1; null values, an unknown source or an index past the array give 0,
-    /// and NaN or infinity also become 0.
+    /// Source 0 is a constant 1; null values, an unknown source, a source with no array yet or an
+    /// index past the array give 0, and NaN or infinity also become 0.
     /// </summary>
     private static double Value(Item item, double[][] values) {
         if (item.Source == 0) return 1;
-        if (values == null || item.Source < 0 || item.Index >= values[item.Source].Length) return 0;
+        if (values == null || item.Source < 0 || values[item.Source] == null || item.Index >= values[item.Source].Length) return 0;
         double value = values[item.Source][item.Index];
         return double.IsNaN(value) || double.IsInfinity(value) ? 0 : value;
     }
@@ -289,7 +292,7 @@ internal sealed class PanelDocument : IDisposable {
             double target = AngleFor(item, Value(item, values));
             // A full-circle dial, such as Start 0 and End 360, wraps around instead of stopping at
             // its ends.
-            bool wrap = item.Start != item.End && item.Start % 360 == item.End % 360;
+            bool wrap = item.Start != item.End && (item.End - item.Start) % 360 == 0;
             double lower = Math.Min(item.Start, item.End), upper = Math.Max(item.Start, item.End);
             // Snaps without motion on first use, when there are no values, or when frequency is 0;
             // AngleReady becomes true only once values exist, so later calls animate from this
