@@ -636,13 +636,13 @@ internal class App {
 		// The plan maps archive entries to destinations. Only approved entries are counted in the
 		// consent dialog.
 		Dictionary<string, string> plan = pkg.Plan(Check.Root, prefix);
-		Dictionary<string, string> tba = plan.Where(x => pkg.Approved.Contains(x.Key)).ToDictionary(x => x.Key, x => x.Value);
+		Dictionary<string, string> approved = plan.Where(x => pkg.Approved.Contains(x.Key)).ToDictionary(x => x.Key, x => x.Value);
 		// The box starts unchecked, and its value is passed to the install as the unblock flag.
 		CheckBox allow = new CheckBox { IsChecked = false, Margin = new Thickness(0, 20, 0, 0), Content = "そのまま遊べるようにして入れます" };
 		string question = Path.GetFileName(last) + " をインストールしますか？";
 		// The destination is shown only when it differs from the default scenario folder.
 		if (Check.Root != Check.DefaultRoot) question += "\nインストール先　" + Check.Root;
-		if (!Confirm(question, "インストールする", allow, tba.Count)) return;
+		if (!Confirm(question, "インストールする", allow, approved.Count)) return;
 		BeginInstall(plan, allow.IsChecked == true);
 	}
 
@@ -1122,9 +1122,9 @@ internal class App {
 		string[] args = Environment.GetCommandLineArgs();
 		if (args.Length == 3 && args[1] == "--connect") { Environment.ExitCode = Connection.Install(args[2]); return; }
 		if (args.Length >= 3 && args[1] == "--panel") {
-			int car;
-			if (args.Length < 4 || !int.TryParse(args[3], out car)) car = 0;
-			using (Maker panel = new Maker(false, args[2], Math.Max(0, car))) System.Windows.Forms.Application.Run(panel);
+			int index;
+			if (args.Length < 4 || !int.TryParse(args[3], out index)) index = 0;
+			using (Maker panel = new Maker(false, args[2], Math.Max(0, index))) System.Windows.Forms.Application.Run(panel);
 			return;
 		}
 		Application wpf = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
@@ -1378,16 +1378,16 @@ internal class App {
 	/// <summary>
 	/// Holds "used" or "pending" followed by the version digit, read at the next startup.
 	/// </summary>
-	private string setupHistory { get { return Path.Combine(Check.SettingsFolder, "setup-state.txt"); } }
+	private string SetupHistory { get { return Path.Combine(Check.SettingsFolder, "setup-state.txt"); } }
 
 	/// <summary>
 	/// Skips the write when the stored text is unchanged. Failures are only logged.
 	/// </summary>
 	private void RememberSetup(string state) {
 		try {
-			if (File.Exists(setupHistory) && File.ReadAllText(setupHistory) == state) return;
+			if (File.Exists(SetupHistory) && File.ReadAllText(SetupHistory) == state) return;
 			Directory.CreateDirectory(Check.SettingsFolder);
-			File.WriteAllText(setupHistory, state);
+			File.WriteAllText(SetupHistory, state);
 		} catch (Exception ex) { Log("準備状況を保存できませんでした。" + ex.Message); }
 	}
 
@@ -1434,7 +1434,7 @@ internal class App {
 			await Task.Run(() => {
 				if (!retry) {
 					try { Check.Root = Check.ReadRoot(); } catch (Exception ex) { Log(ex.Message); }
-					try { if (File.Exists(setupHistory)) history = File.ReadAllText(setupHistory); } catch (Exception ex) { Log(ex.Message); }
+					try { if (File.Exists(SetupHistory)) history = File.ReadAllText(SetupHistory); } catch (Exception ex) { Log(ex.Message); }
 					// 検索の途中で閉じられたとき、決まったバージョンで説明に戻す
 					if (history == "pending5" || history == "pending6") { v = history.EndsWith("5") ? 5 : 6; onboard = true; }
 					else {

@@ -183,7 +183,7 @@ internal class Audit
             Missing.Add(target);
             // A missing vehicle also marks the referring scenario in Affected and keeps its
             // VehicleTitle for VehicleList.
-            if (key == "Vehicle") { MissingVehicles.Add(target); Affected.Add(owner); Data oldPack = Data.Read(root, owner); if (oldPack != null && oldPack.Get("VehicleTitle") != "") VehicleTitles[target] = oldPack.Get("VehicleTitle"); }
+            if (key == "Vehicle") { MissingVehicles.Add(target); Affected.Add(owner); Data scenario = Data.Read(root, owner); if (scenario != null && scenario.Get("VehicleTitle") != "") VehicleTitles[target] = scenario.Get("VehicleTitle"); }
             return;
         }
         if (key.StartsWith("Ats"))

@@ -368,9 +368,9 @@ internal static class Check
 		}
 		try
 		{
-			foreach (var isWow in new string[] { "", "WOW6432Node\\" })
+			foreach (var node in new string[] { "", "WOW6432Node\\" })
 			{
-				using (var uninstall = Registry.LocalMachine.OpenSubKey("SOFTWARE\\" + isWow + "Microsoft\\Windows\\CurrentVersion\\Uninstall"))
+				using (var uninstall = Registry.LocalMachine.OpenSubKey("SOFTWARE\\" + node + "Microsoft\\Windows\\CurrentVersion\\Uninstall"))
 				{
 					if (uninstall != null)
 					{
@@ -380,10 +380,10 @@ internal static class Check
 							{
 								if (item != null && Convert.ToString(item.GetValue("DisplayName")).StartsWith("Bve", StringComparison.OrdinalIgnoreCase))
 								{
-									var base_ = Convert.ToString(item.GetValue("InstallLocation"));
-									if (Path.IsPathRooted(base_))
+									var location = Convert.ToString(item.GetValue("InstallLocation"));
+									if (Path.IsPathRooted(location))
 									{
-										paths.Add(Path.Combine(base_, "BveTs.exe"));
+										paths.Add(Path.Combine(location, "BveTs.exe"));
 									}
 								}
 							}

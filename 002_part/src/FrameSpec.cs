@@ -46,10 +46,10 @@ class FrameSpec {
         PanelText.Export(source,panel,list[0].Box);
         try{
             using(new PanelDocument(panel)){}
-            var car_folder=new Uri(Path.GetDirectoryName(car)+Path.DirectorySeparatorChar);
+            var carFolder=new Uri(Path.GetDirectoryName(car)+Path.DirectorySeparatorChar);
             // Stores a path relative to the vehicle's folder: car C:\T\car.txt and panel
             // C:\T\p\Navi-x.txt give p\Navi-x.txt.
-            Write(definition,Uri.UnescapeDataString(car_folder.MakeRelativeUri(new Uri(panel)).ToString()).Replace('/','\\'));
+            Write(definition,Uri.UnescapeDataString(carFolder.MakeRelativeUri(new Uri(panel)).ToString()).Replace('/','\\'));
             try{Save(car,list);}
             catch{
                 if(previous==null)File.Delete(definition);else File.WriteAllBytes(definition,previous);

@@ -29,10 +29,10 @@ class Maker:Form{
 	static FlowLayoutPanel Row(){return new FlowLayoutPanel{Height=48,Dock=DockStyle.Top,WrapContents=false};}
 
 	/// <summary>
-	/// When mode is true the form edits only sight; otherwise it edits panels. index is the panel
+	/// When cab is true the form edits only sight; otherwise it edits panels. index is the panel
 	/// selected after the load and is clamped in LoadCar.
 	/// </summary>
-	public Maker(bool mode,string car,int index=0){cab=mode;GuideBox.SetIcon(this,cab?4:3);Text=cab?"CabSight Maker":"PanelMaker";Font=new Font("Yu Gothic UI",10);BackColor=Color.White;Padding=new Padding(18);StartPosition=FormStartPosition.CenterParent;Size=new Size(1150,780);MinimumSize=new Size(930,570);
+	public Maker(bool cab,string car,int index=0){this.cab=cab;GuideBox.SetIcon(this,cab?4:3);Text=cab?"CabSight Maker":"PanelMaker";Font=new Font("Yu Gothic UI",10);BackColor=Color.White;Padding=new Padding(18);StartPosition=FormStartPosition.CenterParent;Size=new Size(1150,780);MinimumSize=new Size(930,570);
 		FlowLayoutPanel actions=Row(),edit,bar;actions.Height=66;
 		PictureBox logo=new PictureBox{Width=155,Height=58,SizeMode=PictureBoxSizeMode.Zoom};
 		// The colour matrix starts as identity, so zeroing the red, green and blue scale factors

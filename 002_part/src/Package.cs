@@ -243,7 +243,7 @@ class Package
             // vehicle or scenario come first.
             var sample = names.Where(n => n.EndsWith(".txt", StringComparison.OrdinalIgnoreCase) && pkg.Entries[n] < 262144)
                 .OrderBy(n => n.Count(c => c == '\\')).ThenBy(n => Regex.IsMatch(n, "(?i)vehicle|scenario") ? 0 : 1).Take(40).ToList();
-            bool route = false, train = false, particular = false;
+            bool route = false, train = false, sampleTitle = false;
             if (sample.Count > 0)
             {
                 // All samples are extracted in one call, concatenated on stdout.
@@ -253,12 +253,12 @@ class Package
                 if (Regex.IsMatch(text, @"(?im)^\s*Ats(32|64)?\s*=")) pkg.ProbePlugins(sample);
                 // The title is matched against both the UTF-8 and the code page 932 decodings,
                 // since samples may use either.
-                particular = Regex.IsMatch(text + "\n" + Encoding.GetEncoding(932).GetString(bytes), @"(?im)^\s*title\s*=.*(sample|素材集サンプル|サンプルシナリオ)");
+                sampleTitle = Regex.IsMatch(text + "\n" + Encoding.GetEncoding(932).GetString(bytes), @"(?im)^\s*title\s*=.*(sample|素材集サンプル|サンプルシナリオ)");
                 route = Regex.IsMatch(text, @"(?i)bvets\s+scenario") && Regex.IsMatch(text, @"(?im)^\s*route\s*=") &&
                         Regex.IsMatch(text, @"(?im)^\s*vehicle\s*=");
                 train = Regex.IsMatch(text, @"(?i)bvets\s+vehicle\s+\d+\.\d+") && Regex.IsMatch(text, @"(?im)^\s*panel\s*=");
             }
-            bool names2 = names.Any(n => Regex.IsMatch(n, @"(?i)(^|\\)(vehicle|panel)[^\\]*\.txt$"));
+            bool vehicleNames = names.Any(n => Regex.IsMatch(n, @"(?i)(^|\\)(vehicle|panel)[^\\]*\.txt$"));
             bool assets = names.Any(n => Regex.IsMatch(n, @"(?i)\\(structures?|objects?|sounds?|common|signals?)\\|\.(x|wav|dds)$"));
             // A detected route with no Scenarios roots gets its deepest common prefix as the
             // default: [All, "P\", "P\D\"] becomes ["P\D\", All, "P\"].
@@ -271,9 +271,9 @@ class Package
             // A route sample that ships assets without a train counts as shared assets; route plus
             // train is both; otherwise train or vehicle-like names mean rolling stock, assets
             // alone mean shared assets, else unknown.
-            pkg.Kind = route && particular && assets && !train ? Kinds[2] : route ? (train ? Kinds[3] : Kinds[0])
-                : train || names2 ? Kinds[1] : assets ? Kinds[2] : "判定不能";
-            pkg.Confidence = roots.Count > 1 ? "複数の候補" : particular ? "中" : route || train ? "高" : names2 || assets ? "中" : "低";
+            pkg.Kind = route && sampleTitle && assets && !train ? Kinds[2] : route ? (train ? Kinds[3] : Kinds[0])
+                : train || vehicleNames ? Kinds[1] : assets ? Kinds[2] : "判定不能";
+            pkg.Confidence = roots.Count > 1 ? "複数の候補" : sampleTitle ? "中" : route || train ? "高" : vehicleNames || assets ? "中" : "低";
             // Several routes replace the list, so All is no longer offered, and the Confidence
             // value set above makes Multiple true.
             if (roots.Count > 1) pkg.Prefixes = roots; // 複数の路線があるときはその中から選ばせる

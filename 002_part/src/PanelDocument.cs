@@ -90,13 +90,13 @@ internal sealed class PanelDocument : IDisposable {
         folder = Path.GetDirectoryName(Path.GetFullPath(path));
         // On any failure, images loaded so far are disposed before the exception is rethrown.
         try {
-            var documents = Parse(path);
-            background = documents.FirstOrDefault(item => item.Kind == "this");
+            var sections = Parse(path);
+            background = sections.FirstOrDefault(item => item.Kind == "this");
             area = ReadArea(background);
             Viewport = area;
             background.Day = LoadImage(background, background, "daytimeimage");
             background.Night = LoadImage(background, background, "nighttimeimage");
-            foreach (var item in documents) {
+            foreach (var item in sections) {
                 // The background stays in the list with Layer 0, so the layer sort decides when it
                 // is painted relative to other items.
                 if ((object)item == background) { items.Add(item); continue; }
@@ -174,7 +174,7 @@ internal sealed class PanelDocument : IDisposable {
     private static List<Item> Parse(string path) {
         Encoding encoding;
         string[] lines = Regex.Split(PanelText.Read(path, out encoding), "\\r\\n|\\n|\\r");
-        var documents = new List<Item>();
+        var sections = new List<Item>();
         Item current = null;
         foreach (string rawLine in lines) {
             string raw = rawLine.Split(';')[0];
@@ -184,13 +184,13 @@ internal sealed class PanelDocument : IDisposable {
             string line = raw.Trim();
             if (line.StartsWith("[") && line.EndsWith("]")) {
                 current = new Item { Kind = line.Substring(1, line.Length - 2).Trim().ToLowerInvariant() };
-                documents.Add(current);
+                sections.Add(current);
             }
             int separator = line.IndexOf('=');
             if (current != null && separator > 0)
                 current[line.Substring(0, separator).Trim().ToLowerInvariant()] = line.Substring(separator + 1).Trim().Trim('"');
         }
-        return documents;
+        return sections;
     }
 
     /// <summary>
@@ -354,9 +354,9 @@ internal sealed class PanelDocument : IDisposable {
             // fast·second = velocity.
             double second = (velocity - slow * displacement) / (fast - slow);
             double first = displacement - second;
-            double oldSlow = first * Math.Exp(slow * elapsed), oldFast = second * Math.Exp(fast * elapsed);
-            item.Angle = target + oldSlow + oldFast;
-            item.Velocity = slow * oldSlow + fast * oldFast;
+            double slowTerm = first * Math.Exp(slow * elapsed), fastTerm = second * Math.Exp(fast * elapsed);
+            item.Angle = target + slowTerm + fastTerm;
+            item.Velocity = slow * slowTerm + fast * fastTerm;
         } else {
             // Critical damping: x = (x0 + (v0 + ωx0)t)e^(−ωt).
             double scale = Math.Exp(-frequency * elapsed);
