@@ -11,19 +11,16 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Markup;
 using System.Windows.Media;
@@ -780,7 +777,7 @@ internal class App {
 		// route with the car assigned, then an assigned car, then a missing-vehicle route, then a
 		// plain unchanged pair. For example, a route listing 3 candidates with its car assigned
 		// says the simulator picks from 3.
-		Label("RouteState").Text = route == null ? "" : fill ? "車両が未指定です。右の一覧から選んでください。" : multi && on != false && route.State != "車両が足りません" ? "BVEが運転開始時に" + route.Choices("Vehicle").Length + "種類から選びます。" : on && route.State != "車両が足りません" ? "指定の車両でBVEを開きます。" : (route.State == "車両が足りません" ? (car == null ? "必要な車両データがありません。右の一覧から別の車両を選べます。" : "元の車両が見つかりません。選んだ車両に変更できます。") : car == null ? "" : "車両はまだ変更していません。");
+		Label("RouteState").Text = route == null ? "" : fill ? "車両が未指定です。右の一覧から選んでください。" : multi && on && route.State != "車両が足りません" ? "BVEが運転開始時に" + route.Choices("Vehicle").Length + "種類から選びます。" : on && route.State != "車両が足りません" ? "指定の車両でBVEを開きます。" : (route.State == "車両が足りません" ? (car == null ? "必要な車両データがありません。右の一覧から別の車両を選べます。" : "元の車両が見つかりません。選んだ車両に変更できます。") : car == null ? "" : "車両はまだ変更していません。");
 		Label("Current").Text = on ? "現在の車両　" + car.Name : route == null ? "路線を選んでください。" : car == null ? "車両を選んでください。" : "選んだ車両　" + car.Name;
 		Label("Paths").Text = (route == null ? "" : route.PathName + "\n現在の車両　" + route.Get("Vehicle")) + (car == null ? "" : "\n選んだ車両　" + car.PathName);
 	}
@@ -1007,9 +1004,8 @@ internal class App {
 			Image ready = UI<Image>("ReadyPicture");
 			// Uses the widest frame in the icon for both pictures.
 			BitmapFrame best = frames.OrderByDescending(b => b.PixelWidth).First();
-			ImageSource source = best;
 			ready.Source = best;
-			check.Source = source;
+			check.Source = best;
 		}
 		Click("ReadyConnect", () => ConfigurePanel("Ready", setupMajor));
 		Click("CheckConnect", () => ConfigurePanel("Check", Major));
@@ -1163,8 +1159,7 @@ internal class App {
 		accent.RenderTransform = horizontal;
 		place(accent, 124, 182);
 		animate(horizontal, ScaleTransform.ScaleXProperty, 0, 1, 0.28, 0.36);
-		FrameworkElement app = ProductMark(156);
-		place(app, 162, 197);
+		place(ProductMark(156), 162, 197);
 		place(new TextBlock { Text = "Ver 1.0.0-rc.2", FontSize = 11, Foreground = ColorOf("#666"), Width = 480, TextAlignment = TextAlignment.Center }, 0, 232);
 		TextBlock status = new TextBlock { Text = "BVEを探しています", FontSize = 12, Foreground = ColorOf("#666"), Width = 480, TextAlignment = TextAlignment.Center };
 		place(status, 0, 272);
@@ -1725,10 +1720,10 @@ internal class App {
 		int installed = pkg.Installed.Count;
 		bool partial = pkg.Skipped.Count > 0 || pkg.Restricted.Count > 0;
 		string summary = "BVEのシナリオフォルダに保存しました。";
-		if (pkg.Skipped.Count > 0) summary += "\nスキップしたファイル " + pkg.Skipped.Count + "件\n" + System.IO.Path.GetFileName(pkg.Skipped.First().Key) + "　" + pkg.Skipped.First().Value;
+		if (pkg.Skipped.Count > 0) summary += "\nスキップしたファイル " + pkg.Skipped.Count + "件\n" + Path.GetFileName(pkg.Skipped.First().Key) + "　" + pkg.Skipped.First().Value;
 		if (pkg.Restricted.Count > 0) summary += "\n制限が残ったファイルが" + pkg.Restricted.Count + "件あります。配布元に確認してください。";
 		if (audit.Summary != "") summary += "\n\n" + audit.Summary;
-		string name = System.IO.Path.GetFileNameWithoutExtension(pkg.FileName);
+		string name = Path.GetFileNameWithoutExtension(pkg.FileName);
 		string caption = Check.Root + "\nインストール済み " + installed + "件　／　スキップ " + pkg.Skipped.Count + "件";
 		var rest = pkg.Skipped.Select(p => p.Key + "　" + p.Value).Concat(pkg.Restricted.Select(p => p.Key + "　" + p.Value)).Concat(audit.Details).Concat(pkg.Installed.Keys);
 		if (audit.MissingVehicles.Count > 0) {
@@ -1774,7 +1769,7 @@ internal class App {
 		if (count == 0) {
 			// 1つも入れられない理由をそのまま見せる
 			Package.Conflict all = new Package.Conflict();
-			foreach (var item in plan) all.Reasons[item.Key] = System.IO.File.Exists(item.Value) || System.IO.Directory.Exists(item.Value) ? "同じ名前のファイルがあります。先に別の場所へ移してください。" : Package.SkipReason(item.Value);
+			foreach (var item in plan) all.Reasons[item.Key] = File.Exists(item.Value) || Directory.Exists(item.Value) ? "同じ名前のファイルがあります。先に別の場所へ移してください。" : Package.SkipReason(item.Value);
 			Trouble(all, plan);
 			return;
 		}
@@ -1791,13 +1786,13 @@ internal class App {
 		// Counts entries skipped for reasons other than an existing destination; existing ones are
 		// counted separately below. For example, three such entries show the first file name,
 		// "ほか2件" and the first reason.
-		List<KeyValuePair<string, string>> skipped = plan.Where(p => !pkg.Approved.Contains(p.Key) && !System.IO.File.Exists(p.Value) && !System.IO.Directory.Exists(p.Value)).ToList();
-		if (skipped.Count > 0) question += "\n" + System.IO.Path.GetFileName(skipped[0].Key) + (skipped.Count > 1 ? " ほか" + (skipped.Count - 1) + "件" : "") + "\u3000" + Package.SkipReason(skipped[0].Value);
-		int existing = plan.Values.Count(path => System.IO.File.Exists(path) || System.IO.Directory.Exists(path));
+		List<KeyValuePair<string, string>> skipped = plan.Where(p => !pkg.Approved.Contains(p.Key) && !File.Exists(p.Value) && !Directory.Exists(p.Value)).ToList();
+		if (skipped.Count > 0) question += "\n" + Path.GetFileName(skipped[0].Key) + (skipped.Count > 1 ? " ほか" + (skipped.Count - 1) + "件" : "") + "\u3000" + Package.SkipReason(skipped[0].Value);
+		int existing = plan.Values.Count(path => File.Exists(path) || Directory.Exists(path));
 		if (existing > 0) question += "\n同じ名前のファイルが" + existing + "件あります。今のファイルをそのまま残します。";
 		question += "\nインストールするファイルは" + count + "件です。";
 		Result(Stage.Ready, title, question, button, "", Ink);
-		Label("ArchiveName").Text = System.IO.Path.GetFileName(last);
+		Label("ArchiveName").Text = Path.GetFileName(last);
 		Show("PreviewLabel", true);
 		StackPanel extracted = UI<StackPanel>("Extracted");
 		if (pkg.Notes.Count > 0) extracted.Children.Add(new TextBlock { Text = "説明書より\n" + string.Join("\n", pkg.Notes), TextWrapping = TextWrapping.Wrap, FontSize = 13 });

@@ -26,11 +26,11 @@ internal static class Check
 	public static string Root = DefaultRoot;
 	/// <summary>変更設定を保存するフォルダの格納先です。</summary>
 	internal static string SettingsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BVE Navi");
-	[DllImport("d3d9.dll", EntryPoint = "Direct3DCreate9")]
+	[DllImport("d3d9.dll")]
 	private static extern IntPtr Direct3DCreate9(uint version);
-	[DllImport("kernel32.dll", EntryPoint = "GetPhysicallyInstalledSystemMemory")]
+	[DllImport("kernel32.dll")]
 	private static extern bool GetPhysicallyInstalledSystemMemory(out ulong kb);
-	[DllImport("kernel32.dll", EntryPoint = "GlobalMemoryStatusEx")]
+	[DllImport("kernel32.dll")]
 	private static extern bool GlobalMemoryStatusEx([In][Out] byte[] data);
 	private static string RootFile
 	{
@@ -83,7 +83,7 @@ internal static class Check
 		using (var searcher = new ManagementObjectSearcher("SELECT " + field + " FROM Win32_" + cls))
 		using (var results = searcher.Get())
 		{
-			return string.Join(", ", results.Cast<ManagementObject>().Select((ManagementObject r) => Convert.ToString(r[field]).Trim()));
+			return string.Join(", ", results.Cast<ManagementObject>().Select(r => Convert.ToString(r[field]).Trim()));
 		}
 	}
 	/// <summary>搭載メモリを取得できない環境で、OSから見えているメモリ量を返します。</summary>
@@ -195,7 +195,7 @@ internal static class Check
 				// Installed memory comes in KB, so 16777216 KB / 1048576 = 16.00 GB; if that call
 				// fails, the OS-visible amount is used. The test parses the number before the
 				// space.
-				return ((GetPhysicallyInstalledSystemMemory(out kb) ? kb / 1048576.0 : UsableMemory())).ToString("F2") + " GB";
+				return (GetPhysicallyInstalledSystemMemory(out kb) ? kb / 1048576.0 : UsableMemory()).ToString("F2") + " GB";
 			}, v => double.Parse(v.Split(' ')[0]) >= 8, "物理メモリの搭載量が8GB以上か確認してください。");
 			// Names containing Basic, 基本 or Remote, in any case, count as lacking a usable driver.
 			add("GPU", Gpu, v => v != "" && !Regex.IsMatch(v, "Basic|基本|Remote", RegexOptions.IgnoreCase), "GPUのドライバーとDirectX 9.0c対応を確認してください。");
@@ -258,16 +258,16 @@ internal static class Check
 				}
 			}, v => v != "", "BVEを一度ひらき、設定画面で描画距離を確認してください。");
 		}
-		add("BVE Trainsim", () => Check.FindBve(major), v => v != "", "別の場所も確認し、未導入ならBVE Trainsim " + major + "をインストールしてください。");
+		add("BVE Trainsim", () => FindBve(major), v => v != "", "別の場所も確認し、未導入ならBVE Trainsim " + major + "をインストールしてください。");
 		if (setupOnly)
 		{
 			return rows;
 		}
 		add("BveTs", delegate
 		{
-			return Directory.Exists(Path.GetDirectoryName(Check.DefaultRoot)) ? Path.GetDirectoryName(Check.DefaultRoot) : "";
+			return Directory.Exists(Path.GetDirectoryName(DefaultRoot)) ? Path.GetDirectoryName(DefaultRoot) : "";
 		}, v => v != "", "BVEを一度開いてください。");
-		add("Scenarios", () => Directory.Exists(Check.Root) ? Check.Root : "", v => v != "", "シナリオフォルダを選んでください。");
+		add("Scenarios", () => Directory.Exists(Root) ? Root : "", v => v != "", "シナリオフォルダを選んでください。");
 		return rows;
 	}
 	/// <summary>BVE本体を記憶するファイルを返します。</summary>
@@ -275,7 +275,7 @@ internal static class Check
 	/// <returns>本体の絶対パスを保存するファイルの絶対パスを返します。</returns>
 	internal static string LocationFile(int major)
 	{
-		return Path.Combine(Check.SettingsFolder, "BVE" + major + ".txt");
+		return Path.Combine(SettingsFolder, "BVE" + major + ".txt");
 	}
 	/// <summary>指定したファイルが公式BVE Trainsimの実行ファイルかを確認します。</summary>
 	/// <param name="path">確認する実行ファイルの絶対パスです。</param>
@@ -309,15 +309,15 @@ internal static class Check
 	/// <returns>対応するBVEの主バージョンを返します。記録できない場合は0を返します。</returns>
 	public static int RememberBve(string path)
 	{
-		var v = Check.BveVersion(path);
+		var v = BveVersion(path);
 		if (v == 0)
 		{
 			return 0;
 		}
-		Directory.CreateDirectory(Check.SettingsFolder);
+		Directory.CreateDirectory(SettingsFolder);
 		// The path is filed under the detected version, not the caller's, so it goes to BVE6.txt
 		// or BVE5.txt.
-		File.WriteAllText(Check.LocationFile(v), Path.GetFullPath(path));
+		File.WriteAllText(LocationFile(v), Path.GetFullPath(path));
 		return v;
 	}
 	/// <summary>記憶したBVE本体を参照します。</summary>
@@ -327,7 +327,7 @@ internal static class Check
 	{
 		try
 		{
-			var v = Check.LocationFile(major);
+			var v = LocationFile(major);
 			if (!File.Exists(v) || new FileInfo(v).Length > 32768)
 			{
 				return "";
@@ -335,7 +335,7 @@ internal static class Check
 			var p = File.ReadAllText(v).Trim();
 			// Re-vetted on every read: a moved file or a different version gives an empty string,
 			// but the file itself is kept.
-			return Check.BveVersion(p) == major ? p : "";
+			return BveVersion(p) == major ? p : "";
 		}
 		catch (IOException)
 		{
@@ -358,8 +358,8 @@ internal static class Check
 			return string.Concat(major, " ｜ ", saved);
 		}
 		var paths = new List<string>();
-		Environment.SpecialFolder[] roots = new Environment.SpecialFolder[] { Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86 };
-		foreach (var root in roots.Where((Environment.SpecialFolder x) => Environment.GetFolderPath(x) != ""))
+		var roots = new[] { Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86 };
+		foreach (var root in roots.Where(x => Environment.GetFolderPath(x) != ""))
 		{
 			foreach (var folder in new string[] { "BveTs6", "BveTs5", "BveTs" })
 			{
@@ -404,6 +404,6 @@ internal static class Check
 		// Candidates are deduplicated ignoring case and kept only if present. Each is prefixed
 		// with its file major version and then filtered by that prefix, for example 6 ｜
 		// C:\...\BveTs.exe for major 6.
-		return String.Join("\n", paths.Distinct(StringComparer.OrdinalIgnoreCase).Where(File.Exists).Select((string p) => FileVersionInfo.GetVersionInfo(p).FileMajorPart + " ｜ " + p).Where((string p) => p.StartsWith(major + " ")));
+		return String.Join("\n", paths.Distinct(StringComparer.OrdinalIgnoreCase).Where(File.Exists).Select(p => FileVersionInfo.GetVersionInfo(p).FileMajorPart + " ｜ " + p).Where(p => p.StartsWith(major + " ")));
 	}
 }

@@ -16,9 +16,6 @@ using System.Security.Cryptography;
 using System.Linq;
 using System.ComponentModel;
 using System.Text;
-using System.Management;
-using System.Web.Script.Serialization;
-using System.Collections.Generic;
 using Microsoft.Win32;
 
 static class Connection {

@@ -5,7 +5,7 @@
  * marker which of the two files had an earlier version, and Undo restores or deletes each one,
  * once.
  */
-using System;using System.Drawing;using System.IO;using System.Collections.Generic;using System.Linq;using System.Windows.Forms;
+using System;using System.Drawing;using System.IO;using System.Collections.Generic;using System.Linq;
 
 class FrameSpec {
     public Rectangle Box;

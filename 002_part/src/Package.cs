@@ -344,7 +344,7 @@ class Package
         Dictionary<string, string> plan = Plan(root, prefix);
         ActiveFile = null;
         Leftovers.Clear();
-        var conflicts = new Package.Conflict();
+        var conflicts = new Conflict();
         foreach (var kv in plan)
         {
             if (cancel != null && cancel()) throw new OperationCanceledException();

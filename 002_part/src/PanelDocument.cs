@@ -99,7 +99,7 @@ internal sealed class PanelDocument : IDisposable {
             foreach (var item in sections) {
                 // The background stays in the list with Layer 0, so the layer sort decides when it
                 // is painted relative to other items.
-                if ((object)item == background) { items.Add(item); continue; }
+                if (item == background) { items.Add(item); continue; }
                 // Sections of any other kind are dropped.
                 if (item.Kind != "pilotlamp" && item.Kind != "needle" && item.Kind != "digitalnumber" && item.Kind != "digitalgauge") continue;
                 item.Layer = item.Num("layer", 0);
@@ -271,7 +271,7 @@ internal sealed class PanelDocument : IDisposable {
     internal bool DisplayValuesChanged(double[][] previous, double[][] current) {
         if (ReferenceEquals(previous, current)) return false;
         foreach (var item in items) {
-            if ((object)item == background || item.Kind == "needle") continue;
+            if (item == background || item.Kind == "needle") continue;
             double a = Value(item, previous), b = Value(item, current);
             if (item.Kind == "pilotlamp" && (a != 0) == (b != 0)) continue;
             if (item.Kind == "digitalnumber" && (int)a == (int)b) continue;
@@ -388,7 +388,7 @@ internal sealed class PanelDocument : IDisposable {
             // The background and overlays are already at device pixels, so they are drawn with the
             // caller's transform restored and the panel transform is reapplied afterwards; drawing
             // them inside the panel transform would transform them twice.
-            if ((object)item == background) {
+            if (item == background) {
                 g.Restore(state);
                 DrawBackground(g, size, drawing, scale, brightness);
                 state = g.Save();

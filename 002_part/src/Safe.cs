@@ -60,11 +60,11 @@ internal static class Safe
 		// GetFullPath collapses .. segments before the containment check, so a reference such as
 		// a/../../x is judged by where it really lands.
 		var resolved = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file), value));
-		if (!Safe.Under(root, resolved) || !File.Exists(resolved))
+		if (!Under(root, resolved) || !File.Exists(resolved))
 		{
 			return null;
 		}
-		Safe.Plain(resolved);
+		Plain(resolved);
 		return resolved;
 	}
 }

@@ -3,7 +3,6 @@
  * Data.Read parses) as the original cab panel. The dedicated panel that PanelMaker publishes is
  * named, relative to the vehicle's folder, in a settings file beside the vehicle.
  */
-using System;
 using System.IO;
 
 internal sealed class VehiclePanelDefinition {

@@ -3,7 +3,6 @@
  * its arguments on to the system's 7za (Debian's p7zip-full) and returns its exit code; standard
  * input, output and error pass straight through, so Package.Run works unchanged.
  */
-using System;
 using System.Diagnostics;
 using System.Linq;
 
