@@ -547,7 +547,7 @@ internal class App {
 			// Moving files forward uses the last prefix; keeping the layout stores a fixed text
 			// instead of a real prefix.
 			Option("手前に移す", () => { prefix = pkg.Prefixes.Last(); Resolve(); });
-			Option("そのまま", () => { prefix = "すべて（階層を維持）"; Resolve(); });
+			Option("そのまま", () => { prefix = Package.All; Resolve(); });
 			return;
 		}
 		// With no question needed, the first prefix is used. A prefix chosen earlier is kept, so
@@ -904,7 +904,7 @@ internal class App {
 		if (logo != null) panel.Children.Add(new Image { Source = logo, Width = 200 });
 		else add("でんちょく電機", 18);
 		panel.Children.Add(ProductMark(152));
-		add("Ver 1.0.0-rc.2", 11);
+		add("Ver " + Releases.Current, 11);
 		add(Copyright, 11);
 		// The owner is set after the window is built, and the start position is switched to centre
 		// on that owner.
@@ -1038,7 +1038,7 @@ internal class App {
 			product.Freeze();
 			UI<ContentControl>("ProductName").Content = ProductMark(116);
 		}
-		Label("AppVersion").Text = "Ver 1.0.0-rc.2";
+		Label("AppVersion").Text = "Ver " + Releases.Current;
 		Click("UpdateNotice", OpenUpdates);
 		Click("About", () => Info());
 		Click("Site", OpenSite);
@@ -1160,7 +1160,7 @@ internal class App {
 		place(accent, 124, 182);
 		animate(horizontal, ScaleTransform.ScaleXProperty, 0, 1, 0.28, 0.36);
 		place(ProductMark(156), 162, 197);
-		place(new TextBlock { Text = "Ver 1.0.0-rc.2", FontSize = 11, Foreground = ColorOf("#666"), Width = 480, TextAlignment = TextAlignment.Center }, 0, 232);
+		place(new TextBlock { Text = "Ver " + Releases.Current, FontSize = 11, Foreground = ColorOf("#666"), Width = 480, TextAlignment = TextAlignment.Center }, 0, 232);
 		TextBlock status = new TextBlock { Text = "BVEを探しています", FontSize = 12, Foreground = ColorOf("#666"), Width = 480, TextAlignment = TextAlignment.Center };
 		place(status, 0, 272);
 		Stopwatch elapsed = new Stopwatch();
@@ -1736,7 +1736,7 @@ internal class App {
 			// Adds a note when there are restricted files, wrong references, or missing items
 			// beyond the vehicles.
 			if (pkg.Restricted.Count > 0 || audit.Wrong.Count > 0 || audit.Missing.Count > audit.MissingVehicles.Count) text += "\nほかにも確認が必要なデータがあります。詳細を確認してください。";
-			Result(Stage.NeedCars, "車両データが不足しています", text, "車両データをインストール", Warn, Red);
+			Result(Stage.NeedCars, Audit.VehicleAlert, text, "車両データをインストール", Warn, Red);
 			Show("CarsNeeded", true);
 			Label("CarsNeeded").Text = audit.VehicleList;
 			Badge("Count", "「" + name + "」" + (partial ? "の一部" : "") + "をインストールしました", Ink);

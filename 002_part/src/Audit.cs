@@ -99,7 +99,7 @@ internal class Audit
             List<string> parts = new List<string>();
             int actionable = Missing.Count + Wrong.Count;
             if (actionable > 0) parts.Add("エラー " + actionable + "件");
-            if (MissingVehicles.Count > 0) parts.Add("車両データが不足しています（" + MissingVehicles.Count + "件）\n" + VehicleList + "\n必要な車両をインストールするか、「路線と車両」で別の車両を選んでください。");
+            if (MissingVehicles.Count > 0) parts.Add(VehicleAlert + "（" + MissingVehicles.Count + "件）\n" + VehicleList + "\n必要な車両をインストールするか、「路線と車両」で別の車両を選んでください。");
             string[] names = Names;
             if (names.Length > 0) parts.Add("不足ファイル " + names.Length + "件\n" + string.Join("\n", names.Take(8).ToArray()) + (names.Length > 8 ? "\nほか" + (names.Length - 8) + "件" : "") + "\n不足ファイルを含む配布データをインストールしてください。");
             if (Wrong.Count > 0) parts.Add("プラグインのビット数不一致 " + Wrong.Count + "件");
