@@ -1067,7 +1067,7 @@ internal class App {
 			if (items != null && items.Length == 1) { UI<PasswordBox>("Secret").Clear(); Inspect(items[0]); }
 			else { Label("Status").Text = "まとめてインストールすることはできません。ひとつずつ選んでください。"; }
 		};
-		// 子要素の切り替えも選択変更として伝わる. TabContorlの変更だけを扱う.
+		// 子要素の切り替えも選択変更として伝わる. TabControlの変更だけを扱う.
 		TabControl tabs = UI<TabControl>("Tabs");
 		tabs.SelectionChanged += (sender, e) => {
 			if (e.OriginalSource != tabs) return;
