@@ -1683,9 +1683,9 @@ internal class App {
 	/// </summary>
 	private void Undo() {
 		if (previous == null || busy || !Confirm(Path.GetFileName(previous.FileName) + "\n今回インストールした" + previous.Installed.Count + "件を戻しますか？\n後で変更したファイルは残します。", "元に戻す")) return;
-		Package items = previous;
+		Package package = previous;
 		List<string> kept = null;
-		Work("戻しています。", () => kept = items.Undo(t => Log(t)), () => { Result(Stage.Empty, "元に戻しました", kept.Count == 0 ? "今回のインストールを取り消しました。" : kept.Count + "件は変更されたか使用中のため残しました。詳細を確認してください。", "", kept.Count == 0 ? Tick : Warn, kept.Count == 0 ? Green : Amber); if (kept.Count > 0) Details("残したファイル", kept); previous = null; Show("Undo", false); });
+		Work("戻しています。", () => kept = package.Undo(t => Log(t)), () => { Result(Stage.Empty, "元に戻しました", kept.Count == 0 ? "今回のインストールを取り消しました。" : kept.Count + "件は変更されたか使用中のため残しました。詳細を確認してください。", "", kept.Count == 0 ? Tick : Warn, kept.Count == 0 ? Green : Amber); if (kept.Count > 0) Details("残したファイル", kept); previous = null; Show("Undo", false); });
 	}
 
 	private void Wire() {
