@@ -57,7 +57,6 @@ internal class App {
 	private const string Warn = "\uE7BA";
 	private const string Stop = "\uE711";
 	private const string FolderIcon = "\uE8B7";
-	private const string Bve = "https://bvets.net/jp/download/main.html";
 	private const string Net35 = "https://learn.microsoft.com/ja-jp/dotnet/framework/install/dotnet-35-windows";
 	private const string Net48 = "https://dotnet.microsoft.com/ja-jp/download/dotnet-framework/net48";
 	private const string Dx = "https://www.microsoft.com/ja-jp/download/details.aspx?id=35";
